@@ -38,8 +38,9 @@ namespace SeperateReusedInvoiceNumbers
             int daysPriorVariance = 365;
             if (args.Count() > 0)
             {
-                if (int.TryParse(args[0], out daysPriorVariance))
+                if (int.TryParse(args[0], out int parsedDays))
                 {
+                    daysPriorVariance = parsedDays;
                     if (daysPriorVariance < 1) { daysPriorVariance = 1; }
                 }
             }
