@@ -48,7 +48,7 @@ namespace SeperateReusedInvoiceNumbers
             IEnumerable<Transaction> transactions;
 
             WriteLine("READING DATABASE.");
-            using (var conn = new DatabaseConnection())
+            using (new DatabaseConnection())
             {
                 WriteLine("FIXING MAX INVOICE NUMBER.");
                 NextInvoiceNumber.CheckAndFixMaxInvoiceNumber(
