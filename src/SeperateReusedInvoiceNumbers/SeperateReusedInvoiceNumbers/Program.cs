@@ -36,7 +36,7 @@ namespace SeperateReusedInvoiceNumbers
             System.Console.ReadLine();
 
             int daysPriorVariance = 365;
-            if (args.Count() > 0)
+            if (args.Length > 0)
             {
                 if (int.TryParse(args[0], out int parsedDays))
                 {
