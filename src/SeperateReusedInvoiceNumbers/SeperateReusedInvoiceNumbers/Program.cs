@@ -177,10 +177,7 @@ namespace SeperateReusedInvoiceNumbers
                                     {
                                         banking.ReceiptNumber = newRecNum;
                                     
-                                        if (bankingTable.UpdateCurrentRow(banking))
-                                        {
-                                        }
-                                        else
+                                        if (!bankingTable.UpdateCurrentRow(banking))
                                         {
                                             WriteLine(
                                                 string.Format(
@@ -212,10 +209,7 @@ namespace SeperateReusedInvoiceNumbers
                                         imc.InvoiceNumber = newInvNum;
                                         imcsToAdd.Add(imc);
 
-                                        if (imcInvoiceTable.DeleteCurrentRow())
-                                        {
-                                        }
-                                        else
+                                        if (!imcInvoiceTable.DeleteCurrentRow())
                                         {
                                             WriteLine(
                                                 string.Format(
@@ -249,10 +243,7 @@ namespace SeperateReusedInvoiceNumbers
                                     {
                                         imcRepClaim.InvoiceNumber = newInvNum;
 
-                                        if (imcClaimTable.UpdateCurrentRow(imcRepClaim))
-                                        {
-                                        }
-                                        else
+                                        if (!imcClaimTable.UpdateCurrentRow(imcRepClaim))
                                         {
                                             WriteLine(
                                                 string.Format(
@@ -282,10 +273,7 @@ namespace SeperateReusedInvoiceNumbers
                                     {
                                         imcRepServ.InvoiceNumber = newInvNum;
 
-                                        if (imcServiceTable.UpdateCurrentRow(imcRepServ))
-                                        {
-                                        }
-                                        else
+                                        if (!imcServiceTable.UpdateCurrentRow(imcRepServ))
                                         {
                                             WriteLine(
                                                 string.Format(
